@@ -112,6 +112,8 @@ public class SkidmarksTests
 
         var thrown = smoke.particles.Skip(first).ToList();
         Assert.True(thrown.Count > 1);
+        Assert.All(thrown, p => Assert.InRange(p.position.z, 0, 2));
+        Assert.Contains(thrown, p => p.position.z > 0);
         Assert.All(smoke.particles, p => Assert.InRange(p.size, s.minSizeMaxSmoke / 30, s.maxSizeMaxSmoke / 30));
         Assert.Equal(150, s.transform.GetComponentsInChildren<ParticleAnimator>().Single().rndForce.y, 3);
         Assert.Equal(0, s.trackPhysicMaterial.newParticlesEmitters[0].shuriken.particleCount);

@@ -202,7 +202,7 @@ public class IRDSSkidmarks : MonoBehaviour
 
             for (var i = 0; i < emitted; i++)
             {
-                var offset = emitted == 0 ? i : i / emitted;
+                var offset = emitted == 0 ? i : (float)i / emitted;
                 var angularvel = Mathf.Abs(slipVelo);
                 skidSmoke.angularVelocity = angularvel;
                 skidSmoke.rndAngularVelocity = angularvel;
@@ -352,7 +352,7 @@ public class IRDSSkidmarks : MonoBehaviour
 
             for (var i = 0; i < emitted; i++)
             {
-                var offset = emitted == 0 ? i : i / emitted;
+                var offset = emitted == 0 ? i : (float)i / emitted;
                 grassCuts.Emit(Vector3.Lerp(lasSmoke, pos, offset), grassCuts.localVelocity, UnityEngine.Random.Range(grassCuts.minSize, grassCuts.maxSize), UnityEngine.Random.Range(grassCuts.minEnergy, grassCuts.maxEnergy), Color.white, UnityEngine.Random.Range(-grassCuts.rndAngularVelocity, grassCuts.rndAngularVelocity), UnityEngine.Random.Range(-grassCuts.angularVelocity, grassCuts.angularVelocity));
             }
         }
@@ -414,7 +414,7 @@ public class IRDSSkidmarks : MonoBehaviour
 
             for (var i = 0; i < emitted; i++)
             {
-                var offset = emitted == 0 ? i : i / emitted;
+                var offset = emitted == 0 ? i : (float)i / emitted;
                 skidPowder.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelvelo + new Vector3(wheelVelo.x * 0.001f, 0.02f, wheelVelo.z * 0.001f), UnityEngine.Random.Range(skidPowder.minSize, skidPowder.maxSize) * intensity, UnityEngine.Random.Range(skidPowder.minEnergy, skidPowder.maxEnergy), Color.white, UnityEngine.Random.Range(-skidPowder.rndAngularVelocity, skidPowder.rndAngularVelocity), UnityEngine.Random.Range(-skidPowder.angularVelocity, skidPowder.angularVelocity));
             }
         }
@@ -447,7 +447,7 @@ public class IRDSSkidmarks : MonoBehaviour
             for (var i = 0; i < emitted; i++)
             {
 
-                var offset = emitted == 0 ? i : i / emitted;
+                var offset = emitted == 0 ? i : (float)i / emitted;
                 if (physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].wheelSpeed)
                 {
                     var angularvel = Mathf.Abs(wheel.slipVelo);
