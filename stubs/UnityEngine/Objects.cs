@@ -124,12 +124,17 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Vector3[] vertices = new Vector3[0];
-        public Vector3[] normals = new Vector3[0];
-        public Vector4[] tangents = new Vector4[0];
-        public Color[] colors = new Color[0];
-        public Vector2[] uv = new Vector2[0];
-        public int[] triangles = new int[0];
+        public Vector3[] vertices;
+        public Vector3[] normals;
+        public Vector4[] tangents;
+        public Color[] colors;
+        public Vector2[] uv;
+        public int[] triangles;
+
+        public Mesh()
+        {
+            Clear();
+        }
 
         public void Clear()
         {
