@@ -189,10 +189,10 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emittnum = UnityEngine.Random.Range(skidSmoke.minEmission, skidSmoke.maxEmission) * intensity * 2;
-            var num0 = lastEmitTime * emittnum;
-            var num1 = Time.time * emittnum;
-            var emitted = (int)Mathf.Ceil(num1) - (int)Mathf.Ceil(num0);
+            var emitRate = UnityEngine.Random.Range(skidSmoke.minEmission, skidSmoke.maxEmission) * intensity * 2;
+            var dueAtLastEmit = lastEmitTime * emitRate;
+            var dueNow = Time.time * emitRate;
+            var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
 
             emitted = emitted > skidSmoke.maxEmission ? (int)Mathf.Ceil(skidSmoke.maxEmission) : emitted; //throttle
             if (lastEmitTime == Time.time)
@@ -236,10 +236,10 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emittnum = trackPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
-            var num0 = lastEmitTime * emittnum;
-            var num1 = Time.time * emittnum;
-            var emitted = (int)Mathf.Ceil(num1) - (int)Mathf.Ceil(num0);
+            var emitRate = trackPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
+            var dueAtLastEmit = lastEmitTime * emitRate;
+            var dueNow = Time.time * emitRate;
+            var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
 
             if (lastEmitTime == Time.time)
             {
@@ -268,18 +268,18 @@ public class IRDSSkidmarks : MonoBehaviour
                 var velMagnitude = Mathf.Clamp(wheelVelo.magnitude / 10, 1f, float.MaxValue);
                 minSize = Mathf.Min(angularvel / 2, minSizeMaxSmoke) * velMagnitude;
                 maxSize = Mathf.Min(angularvel, maxSizeMaxSmoke) * velMagnitude;
-                var a = (Color32)Color.white;
-                a.a = 50;
+                var color = (Color32)Color.white;
+                color.a = 50;
 
                 var offset = emitted == 0 ? 0f : (float)i / (float)emitted;
-                trackPhysicMaterial.newParticlesEmitters[0].shuriken.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelVelo * 0.2f, UnityEngine.Random.Range(minSize / 30, maxSize / 30), UnityEngine.Random.Range(minE, maxE), a);
+                trackPhysicMaterial.newParticlesEmitters[0].shuriken.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelVelo * 0.2f, UnityEngine.Random.Range(minSize / 30, maxSize / 30), UnityEngine.Random.Range(minE, maxE), color);
             }
         }
 
         return pos;
     }
 
-    public Vector3 addGrass(Vector3 pos, Vector3 normal, float intensity, Vector3 wheelVelo, Transform w, Vector3 lasSmoke, float lastEmitTime, bool isShuriken)
+    public Vector3 addGrass(Vector3 pos, Vector3 normal, float intensity, Vector3 wheelVelo, Transform wheel, Vector3 lasSmoke, float lastEmitTime, bool isShuriken)
     {
         if (isShuriken)
         {
@@ -299,10 +299,10 @@ public class IRDSSkidmarks : MonoBehaviour
             {
                 lastEmitTime = Time.time;
             }
-            var emittnum = grassPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate * intensity;
-            var num0 = lastEmitTime * emittnum;
-            var num1 = Time.time * emittnum;
-            var emitted = (int)Mathf.Ceil(num1) - (int)Mathf.Ceil(num0);
+            var emitRate = grassPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate * intensity;
+            var dueAtLastEmit = lastEmitTime * emitRate;
+            var dueNow = Time.time * emitRate;
+            var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
             if (emitted == 0)
             {
                 emitted = 1;
@@ -312,8 +312,8 @@ public class IRDSSkidmarks : MonoBehaviour
 
             for (var i = 0; i < emitted; i++)
             {
-                float e = grassPhysicMaterial.newParticlesEmitters[0].minEnergyMaxSmoke;
-                float e2 = grassPhysicMaterial.newParticlesEmitters[0].maxEnergyMaxSmoke;
+                float minE = grassPhysicMaterial.newParticlesEmitters[0].minEnergyMaxSmoke;
+                float maxE = grassPhysicMaterial.newParticlesEmitters[0].maxEnergyMaxSmoke;
                 float minS = grassPhysicMaterial.newParticlesEmitters[0].minSizeMaxSmoke;
                 float maxS = grassPhysicMaterial.newParticlesEmitters[0].maxSizeMaxSmoke;
 
@@ -322,7 +322,7 @@ public class IRDSSkidmarks : MonoBehaviour
                 {
                     offset = 0;
                 }
-                grassPhysicMaterial.newParticlesEmitters[0].shuriken.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelVelo * 0.2f, UnityEngine.Random.Range(minS, maxS), UnityEngine.Random.Range(e, e2), grassPhysicMaterial.newParticlesEmitters[0].shuriken.startColor);
+                grassPhysicMaterial.newParticlesEmitters[0].shuriken.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelVelo * 0.2f, UnityEngine.Random.Range(minS, maxS), UnityEngine.Random.Range(minE, maxE), grassPhysicMaterial.newParticlesEmitters[0].shuriken.startColor);
             }
         }
         else
@@ -339,10 +339,10 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emittnum = UnityEngine.Random.Range(grassCuts.minEmission, grassCuts.maxEmission) * intensity;
-            var num0 = lastEmitTime * emittnum;
-            var num1 = Time.time * emittnum;
-            var emitted = (int)Mathf.Ceil(num1) - (int)Mathf.Ceil(num0);
+            var emitRate = UnityEngine.Random.Range(grassCuts.minEmission, grassCuts.maxEmission) * intensity;
+            var dueAtLastEmit = lastEmitTime * emitRate;
+            var dueNow = Time.time * emitRate;
+            var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
             if (emitted == 0)
             {
                 emitted = 1;
@@ -360,7 +360,7 @@ public class IRDSSkidmarks : MonoBehaviour
         return pos;
     }
 
-    public Vector3 addPowder(Vector3 pos, Vector3 normal, float intensity, Vector3 wheelVelo, Transform w, Vector3 lasSmoke, float lastEmitTime, bool isShuriken)
+    public Vector3 addPowder(Vector3 pos, Vector3 normal, float intensity, Vector3 wheelVelo, Transform wheel, Vector3 lasSmoke, float lastEmitTime, bool isShuriken)
     {
         if (isShuriken)
         {
@@ -373,21 +373,21 @@ public class IRDSSkidmarks : MonoBehaviour
             if (Vector3.Distance(lasSmoke, pos) < 0.1f) lasSmoke = pos;
             if ((Time.time - lastEmitTime > 1)) lastEmitTime = Time.time;
 
-            var emittnum = sandPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
-            var num0 = lastEmitTime * emittnum;
-            var num1 = Time.time * emittnum;
-            var emitted = (int)Mathf.Ceil(num1) - (int)Mathf.Ceil(num0);
+            var emitRate = sandPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
+            var dueAtLastEmit = lastEmitTime * emitRate;
+            var dueNow = Time.time * emitRate;
+            var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
             if (emitted == 0) emitted = 1;
 
             emitted = emitted > sandPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate ? (int)Mathf.Ceil(sandPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate) : emitted; //throttle
 
             for (var i = 0; i < emitted; i++)
             {
-                var e = UnityEngine.Random.Range(sandPhysicMaterial.newParticlesEmitters[0].minEnergyMaxSmoke, sandPhysicMaterial.newParticlesEmitters[0].maxEnergyMaxSmoke);
-                var s = UnityEngine.Random.Range(sandPhysicMaterial.newParticlesEmitters[0].minSizeMaxSmoke, sandPhysicMaterial.newParticlesEmitters[0].maxSizeMaxSmoke) * intensity;
+                var energy = UnityEngine.Random.Range(sandPhysicMaterial.newParticlesEmitters[0].minEnergyMaxSmoke, sandPhysicMaterial.newParticlesEmitters[0].maxEnergyMaxSmoke);
+                var size = UnityEngine.Random.Range(sandPhysicMaterial.newParticlesEmitters[0].minSizeMaxSmoke, sandPhysicMaterial.newParticlesEmitters[0].maxSizeMaxSmoke) * intensity;
                 var offset = (float)i / (float)emitted;
                 if (float.IsNaN(offset)) offset = 0;
-                sandPhysicMaterial.newParticlesEmitters[0].shuriken.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelVelo * 0.2f, s, e, sandPhysicMaterial.newParticlesEmitters[0].shuriken.startColor);
+                sandPhysicMaterial.newParticlesEmitters[0].shuriken.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelVelo * 0.2f, size, energy, sandPhysicMaterial.newParticlesEmitters[0].shuriken.startColor);
                 lastEmitTime = Time.time;
             }
         }
@@ -396,7 +396,7 @@ public class IRDSSkidmarks : MonoBehaviour
             //Intensity 0-1, used for fading in/out and for measuring the length of the skidmark strokes
             if (intensity > 1) intensity = 1;
 
-            Vector3 wheelvelo = w.transform.TransformDirection(skidPowder.localVelocity) + skidPowder.worldVelocity;
+            Vector3 emitterVelo = wheel.transform.TransformDirection(skidPowder.localVelocity) + skidPowder.worldVelocity;
 
             if (Vector3.Distance(lasSmoke, pos) < 0.1f)
             {
@@ -404,10 +404,10 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emittnum = UnityEngine.Random.Range(skidPowder.minEmission, skidPowder.maxEmission) * intensity * 2;
-            var num0 = lastEmitTime * emittnum;
-            var num1 = Time.time * emittnum;
-            var emitted = (int)Mathf.Ceil(num1) - (int)Mathf.Ceil(num0);
+            var emitRate = UnityEngine.Random.Range(skidPowder.minEmission, skidPowder.maxEmission) * intensity * 2;
+            var dueAtLastEmit = lastEmitTime * emitRate;
+            var dueNow = Time.time * emitRate;
+            var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
             if (emitted == 0) emitted = 1;
 
             emitted = emitted > skidPowder.maxEmission ? (int)Mathf.Ceil(skidPowder.maxEmission) : emitted; //throttle
@@ -415,7 +415,7 @@ public class IRDSSkidmarks : MonoBehaviour
             for (var i = 0; i < emitted; i++)
             {
                 var offset = emitted == 0 ? i : (float)i / emitted;
-                skidPowder.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelvelo + new Vector3(wheelVelo.x * 0.001f, 0.02f, wheelVelo.z * 0.001f), UnityEngine.Random.Range(skidPowder.minSize, skidPowder.maxSize) * intensity, UnityEngine.Random.Range(skidPowder.minEnergy, skidPowder.maxEnergy), Color.white, UnityEngine.Random.Range(-skidPowder.rndAngularVelocity, skidPowder.rndAngularVelocity), UnityEngine.Random.Range(-skidPowder.angularVelocity, skidPowder.angularVelocity));
+                skidPowder.Emit(Vector3.Lerp(lasSmoke, pos, offset), emitterVelo + new Vector3(wheelVelo.x * 0.001f, 0.02f, wheelVelo.z * 0.001f), UnityEngine.Random.Range(skidPowder.minSize, skidPowder.maxSize) * intensity, UnityEngine.Random.Range(skidPowder.minEnergy, skidPowder.maxEnergy), Color.white, UnityEngine.Random.Range(-skidPowder.rndAngularVelocity, skidPowder.rndAngularVelocity), UnityEngine.Random.Range(-skidPowder.angularVelocity, skidPowder.angularVelocity));
             }
         }
 
@@ -429,7 +429,7 @@ public class IRDSSkidmarks : MonoBehaviour
             //Intensity 0-1, used for fading in/out and for measuring the length of the skidmark strokes
             if (intensity > 1) intensity = 1;
 
-            Vector3 wheelvelo = wheel.transform.TransformDirection(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.localVelocity) + physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.worldVelocity;
+            Vector3 emitterVelo = wheel.transform.TransformDirection(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.localVelocity) + physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.worldVelocity;
 
             if (Vector3.Distance(lasSmoke, pos) > 1)
             {
@@ -437,10 +437,10 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emittnum = UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minEmission, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEmission) * intensity * 2;
-            var num0 = lastEmitTime * emittnum;
-            var num1 = Time.time * emittnum;
-            var emitted = (int)Mathf.Ceil(num1) - (int)Mathf.Ceil(num0);
+            var emitRate = UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minEmission, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEmission) * intensity * 2;
+            var dueAtLastEmit = lastEmitTime * emitRate;
+            var dueNow = Time.time * emitRate;
+            var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
 
             emitted = emitted > physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEmission ? (int)Mathf.Ceil(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEmission) : emitted; //throttle
 
@@ -468,10 +468,10 @@ public class IRDSSkidmarks : MonoBehaviour
                     physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxSize = Mathf.Min(angularvel, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].maxSizeMaxSmoke);
                 }
                 var pos0 = Vector3.Lerp(lasSmoke, pos, offset);
-                var rnd = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.rndAngularVelocity;
-                var rnd2 = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.angularVelocity;
+                var rndAngularVelocity = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.rndAngularVelocity;
+                var angularVelocity = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.angularVelocity;
 
-                physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.Emit(pos0, wheelvelo + new Vector3(wheelVelo.x * 0.001f, 0.02f, wheelVelo.z * 0.001f), UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minSize, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxSize) * intensity, UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minEnergy, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEnergy), Color.white, UnityEngine.Random.Range(-rnd, rnd), UnityEngine.Random.Range(-rnd2, rnd2));
+                physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.Emit(pos0, emitterVelo + new Vector3(wheelVelo.x * 0.001f, 0.02f, wheelVelo.z * 0.001f), UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minSize, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxSize) * intensity, UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minEnergy, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEnergy), Color.white, UnityEngine.Random.Range(-rndAngularVelocity, rndAngularVelocity), UnityEngine.Random.Range(-angularVelocity, angularVelocity));
             }
         }
         else
@@ -485,10 +485,10 @@ public class IRDSSkidmarks : MonoBehaviour
                 lasSmoke = pos;
             }
 
-            var emittnum = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].shuriken.emissionRate;
-            var num0 = lastEmitTime * emittnum;
-            var num1 = Time.time * emittnum;
-            var emitted = (int)Mathf.Ceil(num1) - (int)Mathf.Ceil(num0);
+            var emitRate = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].shuriken.emissionRate;
+            var dueAtLastEmit = lastEmitTime * emitRate;
+            var dueNow = Time.time * emitRate;
+            var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
 
             emitted = emitted > physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].shuriken.emissionRate ? (int)Mathf.Ceil(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].shuriken.emissionRate) : emitted; //throttle
 
