@@ -271,7 +271,7 @@ public class IRDSSkidmarks : MonoBehaviour
                 var color = (Color32)Color.white;
                 color.a = 50;
 
-                var offset = emitted == 0 ? 0f : (float)i / (float)emitted;
+                var offset = emitted == 0 ? 0f : (float)i / emitted;
                 trackPhysicMaterial.newParticlesEmitters[0].shuriken.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelVelo * 0.2f, UnityEngine.Random.Range(minSize / 30, maxSize / 30), UnityEngine.Random.Range(minE, maxE), color);
             }
         }
@@ -295,7 +295,7 @@ public class IRDSSkidmarks : MonoBehaviour
                 lasSmoke = pos;
             }
 
-            if ((Time.time - lastEmitTime > 1))
+            if (Time.time - lastEmitTime > 1)
             {
                 lastEmitTime = Time.time;
             }
@@ -317,7 +317,7 @@ public class IRDSSkidmarks : MonoBehaviour
                 float minS = grassPhysicMaterial.newParticlesEmitters[0].minSizeMaxSmoke;
                 float maxS = grassPhysicMaterial.newParticlesEmitters[0].maxSizeMaxSmoke;
 
-                var offset = (float)i / (float)emitted;
+                var offset = (float)i / emitted;
                 if (float.IsNaN(offset))
                 {
                     offset = 0;
@@ -371,7 +371,7 @@ public class IRDSSkidmarks : MonoBehaviour
             }
 
             if (Vector3.Distance(lasSmoke, pos) < 0.1f) lasSmoke = pos;
-            if ((Time.time - lastEmitTime > 1)) lastEmitTime = Time.time;
+            if (Time.time - lastEmitTime > 1) lastEmitTime = Time.time;
 
             var emitRate = sandPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
             var dueAtLastEmit = lastEmitTime * emitRate;
@@ -385,7 +385,7 @@ public class IRDSSkidmarks : MonoBehaviour
             {
                 var energy = UnityEngine.Random.Range(sandPhysicMaterial.newParticlesEmitters[0].minEnergyMaxSmoke, sandPhysicMaterial.newParticlesEmitters[0].maxEnergyMaxSmoke);
                 var size = UnityEngine.Random.Range(sandPhysicMaterial.newParticlesEmitters[0].minSizeMaxSmoke, sandPhysicMaterial.newParticlesEmitters[0].maxSizeMaxSmoke) * intensity;
-                var offset = (float)i / (float)emitted;
+                var offset = (float)i / emitted;
                 if (float.IsNaN(offset)) offset = 0;
                 sandPhysicMaterial.newParticlesEmitters[0].shuriken.Emit(Vector3.Lerp(lasSmoke, pos, offset), wheelVelo * 0.2f, size, energy, sandPhysicMaterial.newParticlesEmitters[0].shuriken.startColor);
                 lastEmitTime = Time.time;
@@ -467,11 +467,10 @@ public class IRDSSkidmarks : MonoBehaviour
                     physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minSize = Mathf.Min(angularvel / 2, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].minSizeMaxSmoke);
                     physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxSize = Mathf.Min(angularvel, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].maxSizeMaxSmoke);
                 }
-                var pos0 = Vector3.Lerp(lasSmoke, pos, offset);
                 var rndAngularVelocity = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.rndAngularVelocity;
                 var angularVelocity = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.angularVelocity;
 
-                physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.Emit(pos0, emitterVelo + new Vector3(wheelVelo.x * 0.001f, 0.02f, wheelVelo.z * 0.001f), UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minSize, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxSize) * intensity, UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minEnergy, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEnergy), Color.white, UnityEngine.Random.Range(-rndAngularVelocity, rndAngularVelocity), UnityEngine.Random.Range(-angularVelocity, angularVelocity));
+                physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.Emit(Vector3.Lerp(lasSmoke, pos, offset), emitterVelo + new Vector3(wheelVelo.x * 0.001f, 0.02f, wheelVelo.z * 0.001f), UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minSize, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxSize) * intensity, UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minEnergy, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEnergy), Color.white, UnityEngine.Random.Range(-rndAngularVelocity, rndAngularVelocity), UnityEngine.Random.Range(-angularVelocity, angularVelocity));
             }
         }
         else
@@ -515,7 +514,7 @@ public class IRDSSkidmarks : MonoBehaviour
                     minS = Mathf.Min(angularvel / 2, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].minSizeMaxSmoke) * velMagnitude;
                     maxS = Mathf.Min(angularvel, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].maxSizeMaxSmoke) * velMagnitude;
                 }
-                var offset = (float)i / (float)emitted;
+                var offset = (float)i / emitted;
 
                 if (float.IsNaN(offset))
                 {
@@ -577,12 +576,12 @@ public class IRDSSkidmarks : MonoBehaviour
                 uvs[(totalmarks * 4) + 3] = new Vector2(1, 1);
 
                 var m = totalmarks * 4;
-                triangles[(totalmarks * 6) + 0] = (m) + 0;
-                triangles[(totalmarks * 6) + 2] = (m) + 1;
-                triangles[(totalmarks * 6) + 1] = (m) + 2;
-                triangles[(totalmarks * 6) + 3] = (m) + 2;
-                triangles[(totalmarks * 6) + 5] = (m) + 1;
-                triangles[(totalmarks * 6) + 4] = (m) + 3;
+                triangles[(totalmarks * 6) + 0] = m + 0;
+                triangles[(totalmarks * 6) + 2] = m + 1;
+                triangles[(totalmarks * 6) + 1] = m + 2;
+                triangles[(totalmarks * 6) + 3] = m + 2;
+                triangles[(totalmarks * 6) + 5] = m + 1;
+                triangles[(totalmarks * 6) + 4] = m + 3;
                 totalmarks++;
             }
         }
