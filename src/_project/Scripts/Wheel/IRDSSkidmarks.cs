@@ -189,9 +189,9 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emitRate = UnityEngine.Random.Range(skidSmoke.minEmission, skidSmoke.maxEmission) * intensity * 2;
-            var dueAtLastEmit = lastEmitTime * emitRate;
-            var dueNow = Time.time * emitRate;
+            var emittnum = UnityEngine.Random.Range(skidSmoke.minEmission, skidSmoke.maxEmission) * intensity * 2;
+            var dueAtLastEmit = lastEmitTime * emittnum;
+            var dueNow = Time.time * emittnum;
             var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
 
             emitted = emitted > skidSmoke.maxEmission ? (int)Mathf.Ceil(skidSmoke.maxEmission) : emitted; //throttle
@@ -236,9 +236,9 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emitRate = trackPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
-            var dueAtLastEmit = lastEmitTime * emitRate;
-            var dueNow = Time.time * emitRate;
+            var emittnum = trackPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
+            var dueAtLastEmit = lastEmitTime * emittnum;
+            var dueNow = Time.time * emittnum;
             var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
 
             if (lastEmitTime == Time.time)
@@ -299,9 +299,9 @@ public class IRDSSkidmarks : MonoBehaviour
             {
                 lastEmitTime = Time.time;
             }
-            var emitRate = grassPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate * intensity;
-            var dueAtLastEmit = lastEmitTime * emitRate;
-            var dueNow = Time.time * emitRate;
+            var emittnum = grassPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate * intensity;
+            var dueAtLastEmit = lastEmitTime * emittnum;
+            var dueNow = Time.time * emittnum;
             var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
             if (emitted == 0)
             {
@@ -339,9 +339,9 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emitRate = UnityEngine.Random.Range(grassCuts.minEmission, grassCuts.maxEmission) * intensity;
-            var dueAtLastEmit = lastEmitTime * emitRate;
-            var dueNow = Time.time * emitRate;
+            var emittnum = UnityEngine.Random.Range(grassCuts.minEmission, grassCuts.maxEmission) * intensity;
+            var dueAtLastEmit = lastEmitTime * emittnum;
+            var dueNow = Time.time * emittnum;
             var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
             if (emitted == 0)
             {
@@ -373,9 +373,9 @@ public class IRDSSkidmarks : MonoBehaviour
             if (Vector3.Distance(lasSmoke, pos) < 0.1f) lasSmoke = pos;
             if (Time.time - lastEmitTime > 1) lastEmitTime = Time.time;
 
-            var emitRate = sandPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
-            var dueAtLastEmit = lastEmitTime * emitRate;
-            var dueNow = Time.time * emitRate;
+            var emittnum = sandPhysicMaterial.newParticlesEmitters[0].shuriken.emissionRate;
+            var dueAtLastEmit = lastEmitTime * emittnum;
+            var dueNow = Time.time * emittnum;
             var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
             if (emitted == 0) emitted = 1;
 
@@ -404,9 +404,9 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emitRate = UnityEngine.Random.Range(skidPowder.minEmission, skidPowder.maxEmission) * intensity * 2;
-            var dueAtLastEmit = lastEmitTime * emitRate;
-            var dueNow = Time.time * emitRate;
+            var emittnum = UnityEngine.Random.Range(skidPowder.minEmission, skidPowder.maxEmission) * intensity * 2;
+            var dueAtLastEmit = lastEmitTime * emittnum;
+            var dueNow = Time.time * emittnum;
             var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
             if (emitted == 0) emitted = 1;
 
@@ -437,9 +437,9 @@ public class IRDSSkidmarks : MonoBehaviour
                 lastEmitTime = Time.time;
             }
 
-            var emitRate = UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minEmission, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEmission) * intensity * 2;
-            var dueAtLastEmit = lastEmitTime * emitRate;
-            var dueNow = Time.time * emitRate;
+            var emittnum = UnityEngine.Random.Range(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.minEmission, physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEmission) * intensity * 2;
+            var dueAtLastEmit = lastEmitTime * emittnum;
+            var dueNow = Time.time * emittnum;
             var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
 
             emitted = emitted > physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEmission ? (int)Mathf.Ceil(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].emitter.maxEmission) : emitted; //throttle
@@ -484,9 +484,9 @@ public class IRDSSkidmarks : MonoBehaviour
                 lasSmoke = pos;
             }
 
-            var emitRate = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].shuriken.emissionRate;
-            var dueAtLastEmit = lastEmitTime * emitRate;
-            var dueNow = Time.time * emitRate;
+            var emittnum = physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].shuriken.emissionRate;
+            var dueAtLastEmit = lastEmitTime * emittnum;
+            var dueNow = Time.time * emittnum;
             var emitted = (int)Mathf.Ceil(dueNow) - (int)Mathf.Ceil(dueAtLastEmit);
 
             emitted = emitted > physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].shuriken.emissionRate ? (int)Mathf.Ceil(physicsMaterials[materialIndex].newParticlesEmitters[particleIndex].shuriken.emissionRate) : emitted; //throttle
@@ -576,12 +576,12 @@ public class IRDSSkidmarks : MonoBehaviour
                 uvs[(totalmarks * 4) + 3] = new Vector2(1, 1);
 
                 var m = totalmarks * 4;
-                triangles[(totalmarks * 6) + 0] = m + 0;
-                triangles[(totalmarks * 6) + 2] = m + 1;
-                triangles[(totalmarks * 6) + 1] = m + 2;
-                triangles[(totalmarks * 6) + 3] = m + 2;
-                triangles[(totalmarks * 6) + 5] = m + 1;
-                triangles[(totalmarks * 6) + 4] = m + 3;
+                triangles[(totalmarks * 6) + 0] = (m) + 0;
+                triangles[(totalmarks * 6) + 2] = (m) + 1;
+                triangles[(totalmarks * 6) + 1] = (m) + 2;
+                triangles[(totalmarks * 6) + 3] = (m) + 2;
+                triangles[(totalmarks * 6) + 5] = (m) + 1;
+                triangles[(totalmarks * 6) + 4] = (m) + 3;
                 totalmarks++;
             }
         }
